@@ -34,12 +34,13 @@ namespace ZalriBex
                     for (var m = mask; (m & 0x80000000) != 0; m <<= 1) prefix++;
                     var cidr = ToIp(ip & mask) + "/" + prefix;
                     if (result.Any(s => s.Cidr == cidr)) continue;
+                    ParseCidr(cidr, 0, out var hostCount);
                     result.Add(new SubnetInfo
                     {
                         InterfaceName = nic.Name,
                         Cidr = cidr,
                         LocalIp = ua.Address.ToString(),
-                        HostCount = (int)Math.Min(int.MaxValue, prefix >= 31 ? 1L << (32 - prefix) : (1L << (32 - prefix)) - 2)
+                        HostCount = (int)Math.Min(int.MaxValue, hostCount)
                     });
                 }
             }
