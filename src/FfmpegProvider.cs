@@ -54,9 +54,13 @@ namespace ZalriBex
                         var res = asm.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith("ffmpeg_win64.exe.gz", StringComparison.OrdinalIgnoreCase));
                         // Returns without caching, so a later call searches again.
                         if (res == null) { log?.Invoke("未找到内置播放内核资源（ffmpeg），实时预览不可用"); return null; }
+                        // Unpacked beside the target first and moved into place only when complete,
+                        // so an interrupted extraction never leaves a partial ffmpeg.exe.
+                        var tmp = target + ".tmp";
                         using (var gz = new GZipStream(asm.GetManifestResourceStream(res), CompressionMode.Decompress))
-                        using (var fs = File.Create(target))
+                        using (var fs = File.Create(tmp))
                             gz.CopyTo(fs);
+                        File.Move(tmp, target, true);
                         log?.Invoke("播放内核已释放：" + target);
                     }
                     _cached = target;
